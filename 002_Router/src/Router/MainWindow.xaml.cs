@@ -156,6 +156,10 @@ namespace Router
         public MainWindow()
         {
             InitializeComponent();
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            IPTextBox.Tag = Constants.DefaultIP;
+            PortTextBox.Tag = Constants.DefaultPort;
             SettingsRead = false;
             SetDefaults();
             // GetDefaultSettings reads the current property values, so SetDefaults must run first

@@ -459,7 +459,7 @@ namespace Router
                         Status = "Connected",
                         BandWidthReceived = GetRateString(client.BandWidthReceived),
                         BandWidthSend = GetRateString(client.BandWidthSend),
-                        TotalBytesTransferred = GetRateStringWithoutSeconds((client.TotalBytesTransfered + client.TotalBytesTransfered))
+                        TotalBytesTransferred = GetRateStringWithoutSeconds(client.TotalBytesTransfered)
                     };
                     Clients.Add(clientData);
                 }

@@ -6,9 +6,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
+using Collabo;
 using Launcher.Dialogs;
 using Launcher.Models;
-using WpfThemes;
 
 namespace Launcher.Components.Settings
 {

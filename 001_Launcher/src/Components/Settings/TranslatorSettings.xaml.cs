@@ -189,9 +189,8 @@ namespace Launcher.Components.Settings
             if (settingsDoc == null) return;
             if (settingsDoc.FirstChild == null) return;
 
-            // FirstChild is taken as the root, so an XML declaration or a leading comment would
-            // make it the wrong node and every lookup would fall back to defaults.
-            XmlNode rootNode = settingsDoc.FirstChild;
+            // The root element, past any XML declaration or leading comment.
+            XmlNode rootNode = settingsDoc.DocumentElement;
 
             // Read eye settings
             XmlNode eyeNode = rootNode.SelectSingleNode("Eye");
@@ -300,7 +299,7 @@ namespace Launcher.Components.Settings
                 resourceDoc.AppendChild(newRootNode);
             }
 
-            XmlNode rootNode = resourceDoc.FirstChild;
+            XmlNode rootNode = resourceDoc.DocumentElement;
 
 
             // Save eye settings

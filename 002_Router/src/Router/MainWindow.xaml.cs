@@ -343,8 +343,10 @@ namespace Router
             }
             catch (Exception ex)
             {
+                // The app has no console, so the error is shown, and StopCollabo undoes the start.
                 Console.WriteLine("An error occurred: " + ex.Message);
-                CollaboIsRunning = false;
+                new CustomMessageBox("An error occurred: " + ex.Message).Show();
+                StopCollabo();
             }
         }
         private void PrepareStartState()

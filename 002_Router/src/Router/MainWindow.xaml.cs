@@ -333,12 +333,12 @@ namespace Router
                 m_statsTimer.AutoReset = true;
                 m_statsTimer.Enabled = true;
 
-                // Status is only set after a remote connect, so a local-only session leaves
-                // CollaboIsRunning false here.
+                // The session runs from here, with or without the remote connect; Status is only
+                // set by a remote connect.
+                CollaboIsRunning = true;
                 if (Status)
                 {
                     StatusMessage = "Connected";
-                    CollaboIsRunning = true;
                 }
             }
             catch (Exception ex)

@@ -493,18 +493,21 @@ namespace Router
 
         public string GetRateString(long bytesPerSecond)
         {
-            // The thresholds are strict, so 1000 gives "1000 Bits/s" and 1001 gives "1.00 KBit/s".
-            return bytesPerSecond > 1000000 ? $"{bytesPerSecond / 1000000.0:F2} MBit/s" : bytesPerSecond > 1000 ? $"{bytesPerSecond / 1000.0:F2} KBit/s" : $"{bytesPerSecond} Bits/s";
+            // Bytes are shown as bits, 8 to a byte, as on the chart. The thresholds are strict, so
+            // 125 bytes/s gives "1000 Bits/s" and 126 gives "1.01 KBit/s".
+            long bitsPerSecond = bytesPerSecond * 8;
+            return bitsPerSecond > 1000000 ? $"{bitsPerSecond / 1000000.0:F2} MBit/s" : bitsPerSecond > 1000 ? $"{bitsPerSecond / 1000.0:F2} KBit/s" : $"{bitsPerSecond} Bits/s";
         }
 
         public string GetRateStringWithoutSeconds(long bytesPerSecond)
         {
-            return bytesPerSecond > 1000000 ? $"{bytesPerSecond / 1000000.0:F2} MBit" : bytesPerSecond > 1000 ? $"{bytesPerSecond / 1000.0:F2} KBit" : $"{bytesPerSecond} Bits";
+            long bits = bytesPerSecond * 8;
+            return bits > 1000000 ? $"{bits / 1000000.0:F2} MBit" : bits > 1000 ? $"{bits / 1000.0:F2} KBit" : $"{bits} Bits";
         }
 
         public string GetRateInMbit(int bytesPerSecond)
         {
-            return $"{bytesPerSecond / 1000000.0:F2} MBit/s";
+            return $"{bytesPerSecond * 8 / 1000000.0:F2} MBit/s";
         }
 
         public double GetRateInMbitDouble(int bytesPerSecond)

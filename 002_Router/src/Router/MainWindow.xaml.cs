@@ -427,9 +427,8 @@ namespace Router
             // 2,500,000 bytes/s received gives 2,500,000 * 8 / 1,000,000 = 20 Mbit/s, so MaxYValue
             // becomes 20 and the step becomes 10.
             MaxYValue = (int)Math.Max(MaxYValue, Math.Max(GetRateInMbitDouble(_clients.Sum(m => m.BandWidthReceived)), GetRateInMbitDouble(_clients.Sum(m => m.BandWidthSend))));
-            // MaxYValue / 2 is integer division, so a maximum of 7 gives a step of 3 before
-            // Ceiling ever sees it.
-            StepMeasure = MathF.Ceiling(MaxYValue / 2);
+            // Half the maximum, rounded up, so a maximum of 7 gives a step of 4.
+            StepMeasure = MathF.Ceiling(MaxYValue / 2f);
 
             // The stats are copied to a list before being handed to the dispatcher, so the loop
             // works on this tick's snapshot.

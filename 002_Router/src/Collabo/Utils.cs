@@ -69,9 +69,8 @@ namespace Collabo
                 {
                     try
                     {
-						// OpenWrite starts at offset zero without truncating, so each run
-						// overwrites from the top of the old log.
-						m_fileStream = File.OpenWrite(GetSettingsPath(appName));
+						// Create empties an old log, so each run starts a fresh one.
+						m_fileStream = File.Create(GetSettingsPath(appName));
 					}
                     catch (Exception)
                     {

@@ -258,7 +258,7 @@ namespace Launcher.Components.Settings
             // runs when composition is on.
             if (Composition != 0)
             {
-                var smr = false;
+                var stereoOutput = false;
                 foreach (var settings in CustomLauncherSettings.Singleton.InstanceSettings)
                 {
                     switch ((Output_Type) settings.OutputMode)
@@ -272,12 +272,12 @@ namespace Launcher.Components.Settings
                         case Output_Type.STEREO_SMR:
                             // No break out of the loop is needed; one match is enough and later
                             // instances cannot reset the flag.
-                            smr = true;
+                            stereoOutput = true;
                             break;
                     }
                 }
 
-                if (smr)
+                if (stereoOutput)
                 {
                     Composition = 0;
                 }
@@ -312,8 +312,8 @@ namespace Launcher.Components.Settings
                 rootNode.AppendChild(eyeNode);
             }
 
-            int frocalDist = (int) ( FocalDistance + roundUpper );
-            SetXmlAttribute("FocalDistance", frocalDist.ToString(cultureInfo), eyeNode);
+            int focalDist = (int) ( FocalDistance + roundUpper );
+            SetXmlAttribute("FocalDistance", focalDist.ToString(cultureInfo), eyeNode);
 
             int eyeSep = (int) ( EyeSeparation + roundUpper );
             SetXmlAttribute("Separation", eyeSep.ToString(cultureInfo), eyeNode);

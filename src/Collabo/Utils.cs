@@ -27,7 +27,7 @@ namespace Collabo
             { }
         }
 
-        public static string GetSettingsPath(string filename)
+        public static string GetLogPath(string filename)
         {
             var ds = Path.DirectorySeparatorChar;
 			string appPath = m_appLocalPath + ds + Constants.ClientName + ds;
@@ -70,7 +70,7 @@ namespace Collabo
                     try
                     {
 						// Create empties an old log, so each run starts a fresh one.
-						m_fileStream = File.Create(GetSettingsPath(appName));
+						m_fileStream = File.Create(GetLogPath(appName));
 					}
                     catch (Exception)
                     {

@@ -36,7 +36,7 @@ namespace Router
 					// Needs two values after "-c"; a trailing "-c ip" is ignored.
 					if (e.Args[i] == "-c" && i + 2 < e.Args.Length)
 					{
-						ip = e.Args[++i].ToString();
+						ip = e.Args[++i];
 						port = e.Args[++i];
 						break;
 					}

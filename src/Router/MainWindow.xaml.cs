@@ -412,9 +412,9 @@ namespace Router
 
         private void UpdateRates()
         {
-            var _clients = core.ReturnClientStatsList();
-            SeriesCollection[0].Values.Add(Math.Round(GetRateInMbitDouble(_clients.Sum(m => m.BandWidthReceived)), 2));
-            SeriesCollection[1].Values.Add(Math.Round(GetRateInMbitDouble(_clients.Sum(m => m.BandWidthSend)), 2));
+            var clientStats = core.ReturnClientStatsList();
+            SeriesCollection[0].Values.Add(Math.Round(GetRateInMbitDouble(clientStats.Sum(m => m.BandWidthReceived)), 2));
+            SeriesCollection[1].Values.Add(Math.Round(GetRateInMbitDouble(clientStats.Sum(m => m.BandWidthSend)), 2));
 
             // Remove old values if necessary
             if (SeriesCollection[0].Values.Count > 60) //60 seconds
@@ -426,13 +426,13 @@ namespace Router
             // MaxYValue only ever grows and never drops below its start of 10. For example,
             // 2,500,000 bytes/s received gives 2,500,000 * 8 / 1,000,000 = 20 Mbit/s, so MaxYValue
             // becomes 20 and the step becomes 10.
-            MaxYValue = (int)Math.Max(MaxYValue, Math.Max(GetRateInMbitDouble(_clients.Sum(m => m.BandWidthReceived)), GetRateInMbitDouble(_clients.Sum(m => m.BandWidthSend))));
+            MaxYValue = (int)Math.Max(MaxYValue, Math.Max(GetRateInMbitDouble(clientStats.Sum(m => m.BandWidthReceived)), GetRateInMbitDouble(clientStats.Sum(m => m.BandWidthSend))));
             // Half the maximum, rounded up, so a maximum of 7 gives a step of 4.
             StepMeasure = MathF.Ceiling(MaxYValue / 2f);
 
             // The stats are copied to a list before being handed to the dispatcher, so the loop
             // works on this tick's snapshot.
-            var clients = _clients.ToList();
+            var clients = clientStats.ToList();
             // The timer fires on a thread-pool thread, and the ObservableCollection bound to the
             // DataGrid has to be changed on the UI thread.
             Application.Current.Dispatcher.Invoke(() =>
@@ -471,13 +471,13 @@ namespace Router
         /// The number before the first space is parsed with the invariant culture, so "12.5 MBit/s"
         /// gives 12.5. Text that does not parse throws ArgumentException.
         /// </summary>
-        private static double ConvertBandwidthString(string _bandwidth)
+        private static double ConvertBandwidthString(string bandwidth)
         {
             // Find the index of the first space in the string
-            int spaceIndex = _bandwidth.IndexOf(' ');
+            int spaceIndex = bandwidth.IndexOf(' ');
 
             // Extract the numeric portion of the string by taking the portion of the string up to the space
-            string numericPortion = spaceIndex >= 0 ? _bandwidth.Substring(0, spaceIndex) : _bandwidth;
+            string numericPortion = spaceIndex >= 0 ? bandwidth.Substring(0, spaceIndex) : bandwidth;
 
             // Parse the numeric portion of the string into a double value
             if (double.TryParse(numericPortion, NumberStyles.Number, CultureInfo.InvariantCulture, out double value))
@@ -498,9 +498,9 @@ namespace Router
             return bitsPerSecond > 1000000 ? $"{bitsPerSecond / 1000000.0:F2} MBit/s" : bitsPerSecond > 1000 ? $"{bitsPerSecond / 1000.0:F2} KBit/s" : $"{bitsPerSecond} Bits/s";
         }
 
-        public string GetRateStringWithoutSeconds(long bytesPerSecond)
+        public string GetRateStringWithoutSeconds(long bytes)
         {
-            long bits = bytesPerSecond * 8;
+            long bits = bytes * 8;
             return bits > 1000000 ? $"{bits / 1000000.0:F2} MBit" : bits > 1000 ? $"{bits / 1000.0:F2} KBit" : $"{bits} Bits";
         }
 
@@ -673,8 +673,8 @@ namespace Router
             StatsStackPannel.Visibility = Visibility.Hidden;
             ActiveClientsStackPannel.Visibility = Visibility.Hidden;
             GraphButton.Background = (System.Windows.Media.Brush)FindResource("Button.SelectedColour");
-            ActiveClientsButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
-            StatsButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+            ActiveClientsButton.Background = System.Windows.Media.Brushes.Transparent;
+            StatsButton.Background = System.Windows.Media.Brushes.Transparent;
         }
 
         private void ShowActiveClients(object sender, RoutedEventArgs e)
@@ -683,9 +683,9 @@ namespace Router
             ActiveClientsStackPannel.Visibility = Visibility.Visible;
             GraphStackPannel.Visibility = Visibility.Hidden;
             StatsStackPannel.Visibility = Visibility.Hidden;
-            GraphButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+            GraphButton.Background = System.Windows.Media.Brushes.Transparent;
             ActiveClientsButton.Background = (System.Windows.Media.Brush)FindResource("Button.SelectedColour");
-            StatsButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+            StatsButton.Background = System.Windows.Media.Brushes.Transparent;
         }
 
         private void ShowStats(object sender, RoutedEventArgs e)
@@ -694,8 +694,8 @@ namespace Router
             StatsStackPannel.Visibility = Visibility.Visible;
             ActiveClientsStackPannel.Visibility = Visibility.Hidden;
             GraphStackPannel.Visibility = Visibility.Hidden;
-            GraphButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
-            ActiveClientsButton.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
+            GraphButton.Background = System.Windows.Media.Brushes.Transparent;
+            ActiveClientsButton.Background = System.Windows.Media.Brushes.Transparent;
             StatsButton.Background = (System.Windows.Media.Brush)FindResource("Button.SelectedColour");
         }
 
@@ -778,12 +778,12 @@ namespace Router
             string serverAddress = WebUtility.UrlEncode($"{RemoteRouterIP}:{RemoteRouterPort}");
 
             string url = $"mv://{serverAddress}/";
-            var tmp = $"You are invited to a collaboration session with moreViz";
-            tmp += "\n\nYou can download moreViz here:\nhttps://www.vendor.example/software-downloads ";
-            tmp += $"\n\nAfter installation you can click this link to join:\n{url}";
-            tmp += "\n\nSee you in VR!";
+            var invitation = "You are invited to a collaboration session with moreViz";
+            invitation += "\n\nYou can download moreViz here:\nhttps://www.vendor.example/software-downloads ";
+            invitation += $"\n\nAfter installation you can click this link to join:\n{url}";
+            invitation += "\n\nSee you in VR!";
             // The clipboard gets the whole invitation text, while CopyLink copies only the link.
-            Clipboard.SetText(tmp);
+            Clipboard.SetText(invitation);
         }
 
         private void CopyLink(object sender, RoutedEventArgs e)

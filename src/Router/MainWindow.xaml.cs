@@ -430,15 +430,12 @@ namespace Router
             // Half the maximum, rounded up, so a maximum of 7 gives a step of 4.
             StepMeasure = MathF.Ceiling(MaxYValue / 2f);
 
-            // The stats are copied to a list before being handed to the dispatcher, so the loop
-            // works on this tick's snapshot.
-            var clients = clientStats.ToList();
             // The timer fires on a thread-pool thread, and the ObservableCollection bound to the
             // DataGrid has to be changed on the UI thread.
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Clients.Clear();
-                foreach (var client in clients)
+                foreach (var client in clientStats)
                 {
                     string clientName = "";
                     if (client.Type == ClientType.Router)
